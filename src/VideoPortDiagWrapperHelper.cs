@@ -1,6 +1,4 @@
 using Torritix.TechHub.Common.Utilities.Helpers;
-using Torritix.TechHub.Diagnostics.Common;
-using Torritix.TechHub.Diagnostics.Metadata;
 using Torritix.TechHub.DiagnosticResults;
 
 namespace Torritix.TechHub.Plugins

@@ -5,20 +5,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Common.DiagWrapper.Helper;
-using Torritix.Common.Diagnostics.Extensions;
 using Torritix.Common.Diagnostics.Helpers;
 using Torritix.Common.Utilities.Helpers;
-using Torritix.Common.Utilities.Helpers.StringHelpers;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Utilities.BaseClasses;
-using Torritix.TechHub.Common.Utilities.Collections;
-using Torritix.TechHub.Common.Utilities.Extensions;
 using Torritix.TechHub.Common.Utilities.Helpers;
 using Torritix.TechHub.DiagnosticResults;
 using Torritix.TechHub.Metadata;
-using DiagWrapperCallback;
 using UIEngine;
-using Utilities;
 
 namespace Torritix.TechHub.Plugins
 {
@@ -155,7 +149,7 @@ namespace Torritix.TechHub.Plugins
                 ApplicableVideoPortTests.Add("AdvancedVideoPortTest", (int)AvailableVideoPortTests.AdvancedVideoPortTest);
             }
             _filteredSubTests = arguments.SubTests;
-            var itemStatus = GetDeviceStatus(new FanDiagnosticResult().Metadata.GetDatatypeGuid(), itemIDs, progress, GetTestName(), GetTestKey(), arguments.AppProcessId);
+            var itemStatus = GetDeviceStatus(new VideoPortDiagnosticResult().Metadata.GetDatatypeGuid(), itemIDs, progress, GetTestName(), GetTestKey(), arguments.AppProcessId);
             // When no device status comes back, return an empty result list without running any
             // test.
             if (!itemStatus.Any())
