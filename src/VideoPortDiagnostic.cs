@@ -266,7 +266,7 @@ namespace Torritix.TechHub.Plugins
             };
 
             // Passing the token to Task.Run only stops the work from starting once cancellation is
-            // requested; after it starts, the token reaches InvokeUI only.
+            // requested; after it starts, the token reaches InvokeUI and the status polling.
             return await Task.Run(async () =>
             {
                 try
@@ -298,7 +298,7 @@ namespace Torritix.TechHub.Plugins
                             // supported, and that result counts toward the overall result.
                             foreach (var subTestInfo in _filteredSubTests)
                             {
-                                if (!diagnostics.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
+                                if (!diagnostics.Where(s => string.Equals(s.DiagTestKey, subTestInfo.Key, StringComparison.OrdinalIgnoreCase)).Any())
                                 {
                                     const string status = "NotSupported";
                                     testResults.Add(GetMappedResultKey(ResultType.NotSupported));
@@ -327,7 +327,7 @@ namespace Torritix.TechHub.Plugins
                             var subtestParam = new List<SubTestParam>();
                             if(_filteredSubTests?.Count > 0)
                             {
-                                var subTestInfo = _filteredSubTests.SingleOrDefault(x => x.Key == diagnosticInfo.DiagTestKey);
+                                var subTestInfo = _filteredSubTests.SingleOrDefault(x => string.Equals(x.Key, diagnosticInfo.DiagTestKey, StringComparison.OrdinalIgnoreCase));
 
                                 // Only the advanced test receives the requested parameters; the
                                 // basic test always gets an empty list.
@@ -347,11 +347,11 @@ namespace Torritix.TechHub.Plugins
 
                             string status = string.Empty;
                             // Poll once a second until the UI engine gives a non-empty status. The
-                            // loop only ends when a status comes back or an exception is thrown;
-                            // the cancellation token is not passed to this delay.
+                            // loop ends when a status comes back, an exception is thrown or the
+                            // caller cancels.
                             do
                             {
-                                await Task.Delay(TimeSpan.FromSeconds(1));
+                                await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken);
                                 status = await _uiEngineInterfaceProxy.GetTestStatus();
                             } while (status == string.Empty);
 
@@ -371,7 +371,7 @@ namespace Torritix.TechHub.Plugins
                             // The last sub-test marks this device complete. It does so on every
                             // device but the final one, where it only does so if the overall total
                             // has reached exactly 100.
-                            if (diagnosticInfo.SubTestId == numberOfTestsToExecute && (deviceIndex < totalDeviceCount || (progressData.OverallProgress == 100)))
+                            if (subTestNumber == numberOfTestsToExecute && (deviceIndex < totalDeviceCount || (progressData.OverallProgress == 100)))
                                 progressData.IsDiagnosticCompleted = true;
 
                             testResults.Add(status);

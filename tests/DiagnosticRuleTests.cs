@@ -34,6 +34,14 @@ namespace Torritix.TechHub.Tests
 
             Assert.Equal(new[] { "VideoPortIDM: carry out test 1 on VideoPorts" }, basic.Invoked);
             Assert.Equal(new[] { "VideoPortIDM: carry out test 2 on VideoPorts Port=HDMI Mode=4K" }, advanced.Invoked);
+            Assert.True(advanced.Updates.Last().IsDiagnosticCompleted);
+
+            var otherCase = await HostRun.StartAsync("Pass\n",
+                new[] { "--expert", "--subtest", "IDIAG.VideoPort.Test.Advanced,Port=HDMI", "VideoPorts" });
+
+            Assert.Equal(new[] { "VideoPortIDM: carry out test 2 on VideoPorts Port=HDMI" }, otherCase.Invoked);
+            Assert.DoesNotContain(otherCase.Updates, update => update.Result == ResultType.NotSupported);
+            Assert.True(Assert.Single(otherCase.Results).Result.OverallResult.Result);
         }
 
         [Fact]
